@@ -46,6 +46,29 @@ namespace live2d.Euclid.SDKUnity.Native
         
         private readonly float _localScale;
 
+        public unsafe EuclidMesh(int index, EuclidModelNative nativeModel)
+        {
+            _nativeModel = nativeModel;
+            configure = nativeModel.configure;
+            MeshIndex = index;
+
+            int idNameLength, resourceIdLength;
+            nativeModel.GetArtmeshInfoLength(index, out idNameLength, out resourceIdLength);
+            byte* idName = stackalloc byte[idNameLength];
+            byte* resourceId = stackalloc byte[resourceIdLength];
+            nativeModel.GetArtmeshInfo(index, idName, resourceId);
+            IdName = NativeInterface.GetString(idName, idNameLength);
+            ResourceId = NativeInterface.GetString(resourceId, resourceIdLength);
+
+            BlendingMode = (MaterialManager.BlendMode)nativeModel.GetArtmeshBlendMode(index);
+            StencilThreshold = nativeModel.GetArtmeshStencilThreshold(index);
+            _mesh = new Mesh { name = IdName };
+            propBlock = new MaterialPropertyBlock();
+            _localScale = configure.EuclidMeshScale;
+            // The tint starts white, so UpdateOpacity only changes its alpha.
+            _Color = Color.white;
+        }
+
         public bool HasValidResourceId
         {
             // Throws when ResourceId is not in a Guid format; an all-zero Guid counts as having no
@@ -398,8 +421,8 @@ namespace live2d.Euclid.SDKUnity.Native
             var textureFileName = _nativeModel.GetArtmeshTextureFileName(ResourceId);
             var sdk = configure.euclidBody;
             var stencilMode = (HasStencil())
-                ? MaterialManager.StencilMode.Clipping
-                : MaterialManager.StencilMode.Normal;
+                ? MaterialManager.StencilMode.Model
+                : MaterialManager.StencilMode.None;
             _meshRenderer.sharedMaterial = sdk.GetMaterial(textureFileName, stencilMode, BlendingMode);
 
             // Each model gets its own pair of stencil values, odd for masks and even for the

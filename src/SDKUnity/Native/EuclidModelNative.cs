@@ -245,6 +245,12 @@ namespace live2d.Euclid.SDKUnity.Native
         {
             return NativeInterface.ecdGetArtmeshStencilNum(InternalModelId, index);
         }
+        public string GetArtmeshStencilId(int index, int stencilIndex)
+        {
+            byte[] id = new byte[NativeInterface.ecdGetArtmeshStencilIdLength(InternalModelId, index, stencilIndex)];
+            NativeInterface.ecdGetArtmeshStencilId(InternalModelId, index, stencilIndex, id);
+            return NativeInterface.GetString(id);
+        }
         public IntPtr GetArtmeshStencilOverlaps(int index)
         {
             return NativeInterface.ecdGetArtmeshStencilOverlaps(InternalModelId, index);
@@ -279,6 +285,33 @@ namespace live2d.Euclid.SDKUnity.Native
             var rect = NativeInterface.ecdGetArtmeshBounds(InternalModelId, index);
 
             return new Rect(rect.x, rect.y, rect.width, rect.height);
+        }
+
+        /// <summary>
+        /// The texture name is given without its ".png", as the textures are named.
+        /// </summary>
+        public unsafe string GetArtmeshTextureFileName(string resourceId)
+        {
+            byte[] id = GetNTBSBuffer(resourceId);
+            byte[] fileName = new byte[NativeInterface.ecdGetArtmeshTextureFileNameLength(InternalModelId, id)];
+            NativeInterface.ecdGetArtmeshTextureFileName(InternalModelId, id, fileName);
+            fixed (byte* p = fileName)
+            {
+                return NativeInterface.GetString(p, NormalizedNameLength(p, fileName.Length));
+            }
+        }
+
+        /// <summary>
+        /// A zero-terminated copy of str, as the native calls that take a name or an id expect.
+        /// </summary>
+        private static unsafe byte[] GetNTBSBuffer(string str)
+        {
+            byte[] buffer = new byte[NativeInterface.GetNTBSCount(str)];
+            fixed (byte* p = buffer)
+            {
+                NativeInterface.GetNTBS(str, p, buffer.Length);
+            }
+            return buffer;
         }
 
         /// <summary>
@@ -703,6 +736,16 @@ namespace live2d.Euclid.SDKUnity.Native
             {
                 _setParameterValue(parameterName, value);
             }
+        }
+
+        private void _setParameterValue(string parameterName, float value)
+        {
+            NativeInterface.ecdSetParameterValue(InternalModelId, GetNTBSBuffer(parameterName), value);
+        }
+
+        public float GetParameterValue(string parameterName)
+        {
+            return NativeInterface.ecdGetParameterValue(InternalModelId, GetNTBSBuffer(parameterName));
         }
 
         private void ApplyPendingParameterValues()
