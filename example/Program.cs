@@ -30,10 +30,10 @@ static class Program
 			BodyModel = body.transform,
 			HeadJointAxis = EuclidModelConfig.HeadJointAxisType.Y_up,
 			UseThread = args.Contains("--thread"),
-			ModelShader = Shader.Find("Euclid/Model"),
-			ClippingBaseShader = Shader.Find("Euclid/ClippingBase"),
-			ClippingModelShader = Shader.Find("Euclid/ClippingModel"),
-			ClippingMaskShader = Shader.Find("Euclid/ClippingMask"),
+			ModelShader = Shader.Find("Model"),
+			ClippingBaseShader = Shader.Find("ClippingBase"),
+			ClippingModelShader = Shader.Find("ClippingModel"),
+			ClippingMaskShader = Shader.Find("ClippingMask"),
 		};
 		foreach (string png in Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(path)), "*.png").OrderBy(p => p))
 		{
