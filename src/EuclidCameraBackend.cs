@@ -97,11 +97,11 @@ namespace live2d.Euclid
 
 			// rotation/scaling only matrix
 			var m = RootJoint.localToWorldMatrix;
-			// Only the upper 3x3 block reaches the angle extraction, so the scaled translation
-			// column does not change the result.
-			m.SetRow(0, m.GetRow(0) / RootJoint.lossyScale.x);
-			m.SetRow(1, m.GetRow(1) / RootJoint.lossyScale.y);
-			m.SetRow(2, m.GetRow(2) / RootJoint.lossyScale.z);
+			// Each axis's scale sits in its column. Only the upper 3x3 block reaches the angle
+			// extraction, so the translation column does not change the result.
+			m.SetColumn(0, m.GetColumn(0) / RootJoint.lossyScale.x);
+			m.SetColumn(1, m.GetColumn(1) / RootJoint.lossyScale.y);
+			m.SetColumn(2, m.GetColumn(2) / RootJoint.lossyScale.z);
 
 			// The camera centre and the target are both the joint position, so the view runs from
 			// the camera to the joint.

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using live2d.Euclid.SDKUnity.Native;
 using live2d.Euclid.SDKUnity.Profiler;
 using UnityEngine;
 using Xunit;
@@ -59,7 +60,10 @@ namespace live2d.Euclid.Tests
 		[Fact]
 		public void J3_LateUpdateFollowsTheCamera()
 		{
-			var scene = new Scene();
+			var scene = new Scene(Scene.Sample + "bone Chin Jaw 1\n");
+			var jaw = new GameObject("Jaw");
+			jaw.transform.parent = scene.Head.transform;
+			jaw.transform.position = new Vector3(0f, 1.5f, 0.1f);
 			scene.Start();
 			scene.Camera.transform.position = new Vector3(-1.5f, 1.6f, 1.5f);
 			scene.Frame();
@@ -69,6 +73,11 @@ namespace live2d.Euclid.Tests
 			Assert.Equal(0f, backend.getParameterValue("PARAM_JOINT_Y"), 3);
 			Assert.Equal(1.85f, scene.Anchor.position.y, 4);
 			Assert.Equal(315f, scene.Anchor.eulerAngles.y, 3);
+			// Each Animation bone follows its own joint: Neck the head, Chin the jaw.
+			float[] neck = new float[3], chin = new float[3];
+			NativeInterface.ecdDebugGetProjectedPosition(backend.eModelNative.InternalModelId, 0, neck);
+			NativeInterface.ecdDebugGetProjectedPosition(backend.eModelNative.InternalModelId, 1, chin);
+			Assert.Equal((1.6f, 1.5f, 0.1f), (neck[1], chin[1], chin[2]));
 
 			// Mouth: depth 0.1, scaled by 1 - 0.1 / the camera distance, drawn after its masks.
 			GameObject mouth = scene.Piece("Mouth");
@@ -138,9 +147,10 @@ namespace live2d.Euclid.Tests
 			var scene = new Scene();
 			scene.Start();
 			var profiler = scene.Model.gameObject.AddComponent<ModelProfiler>();
-			profiler.Start();
+			// Registered before the engine calls Start.
 			profiler.Add(scene.Model.Backend);
 			profiler.Add(null);
+			profiler.Start();
 			Assert.Equal(1, profiler.Count);
 
 			scene.Frame();

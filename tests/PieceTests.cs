@@ -34,12 +34,17 @@ namespace live2d.Euclid.Tests
 		/// Face is drawn; Ghost has opacity 0 and Hidden need-to-draw 0. Mouth is masked by Ghost and
 		/// Hidden (overlapping) and Face (not overlapping); Nose only by Hidden. Shadow is like Ghost but masks nothing.
 		/// </summary>
+		static string MaskedFile(string ghost)
+		{
+			return Scene.File(
+				Scene.Artmesh("Face", "1 1 0"), Scene.Artmesh("Ghost", ghost), Scene.Artmesh("Hidden", "0 1 0.5"),
+				Scene.Artmesh("Mouth", "1 1 0", "Ghost 1", "Hidden 1", "Face 0"), Scene.Artmesh("Nose", "1 1 0", "Hidden 1"),
+				Scene.Artmesh("Shadow", "1 0 0.5"));
+		}
+
 		static Scene MaskedScene()
 		{
-			var scene = new Scene(Scene.File(
-				Scene.Artmesh("Face", "1 1 0"), Scene.Artmesh("Ghost", "1 0 0.5"), Scene.Artmesh("Hidden", "0 1 0.5"),
-				Scene.Artmesh("Mouth", "1 1 0", "Ghost 1", "Hidden 1", "Face 0"), Scene.Artmesh("Nose", "1 1 0", "Hidden 1"),
-				Scene.Artmesh("Shadow", "1 0 0.5")));
+			var scene = new Scene(MaskedFile("1 0 0.5"));
 			scene.Start();
 			scene.Frame();
 			return scene;
@@ -70,6 +75,12 @@ namespace live2d.Euclid.Tests
 			Assert.False(On(scene, "Mask:Face of Mouth"));
 			// No mask of Nose is left, so Nose and its base mask are not drawn.
 			Assert.False(On(scene, "Nose") || On(scene, "BaseMask:Nose") || On(scene, "Mask:Hidden of Nose"));
+
+			// The model stops drawing Ghost: it is discarded, and Mouth, left with no mask, is not drawn.
+			byte[] file = System.Text.Encoding.UTF8.GetBytes(MaskedFile("0 0 0.5"));
+			NativeInterface.ecdSetBody(scene.Model.Backend.eModelNative.InternalModelId, NativeInterface.ecdCreateBody(file, file.Length));
+			scene.Frame();
+			Assert.False(On(scene, "Mouth") || On(scene, "Mask:Ghost of Mouth"));
 		}
 
 		[Fact]

@@ -88,6 +88,7 @@ namespace live2d.Euclid.Tests
 			var m = new Material(Shader.Find("Model"));
 			Assert.Equal((2, 10, 5, 10), Factors(m.SetBlendMode(BlendMode.Multiply)));
 			Assert.Equal((1, 1, 0, 1), Factors(m.SetBlendMode(BlendMode.Add)));
+			Assert.Equal((1, 6, 5, 10), Factors(m.SetBlendMode(BlendMode.Screen)));
 			Assert.Equal((1, 10, 5, 10), Factors(m.SetBlendMode(BlendMode.Normal)));
 			Assert.Equal((1, 10, 5, 10), Factors(m.SetBlendMode(BlendMode.None)));
 

@@ -405,6 +405,9 @@ void ecdSetAnimationBoneTransform(int id, int boneIndex, float x, float y, float
 	memcpy(model(id)->boneTransforms + boneIndex * 7, t, sizeof(t));
 }
 
+/* The stand-in projects nothing: it gives back the position last set for the bone. */
+void ecdDebugGetProjectedPosition(int id, int boneIndex, float *pos) { memcpy(pos, model(id)->boneTransforms + boneIndex * 7, sizeof(float) * 3); }
+
 void ecdSetNeckJointMatrix(int id, const float *matrix44) { memcpy(model(id)->neckMatrix, matrix44, sizeof(float) * 16); }
 void ecdSetModelMatrix(int id, const float *matrix44) { memcpy(model(id)->modelMatrix, matrix44, sizeof(float) * 16); }
 void ecdSetPhysicsElapsedTime(int id, float elapsedTime) { model(id)->elapsedTime = elapsedTime; }

@@ -41,19 +41,21 @@ namespace live2d.Euclid.SDKUnity.Native
 		}
 
 		/// <summary>
-		/// The disposed flag makes this run once. It destroys the shared rootOffset so a new body
-		/// rebuilds it, then releases the native body.
+		/// The disposed flag makes this run once. An explicit Dispose destroys the shared rootOffset
+		/// so a new body rebuilds it, and the clipping base material; the finalizer, off the main
+		/// thread, leaves engine objects alone. Both release the native body.
 		/// </summary>
 		private void Dispose(bool disposing)
 		{
 			if (disposed) { return; }
 			disposed = true;
 
-			if (configure.rootOffset!=null)
+			if (disposing && configure.rootOffset!=null)
 			{
 				UnityEngine.Object.Destroy(configure.rootOffset.gameObject);
 				configure.rootOffset = null;
 			}
+			if (disposing && clippingBaseMaterial) { UnityEngine.Object.Destroy(clippingBaseMaterial); }
 
 			if (InternalBodyPtr != IntPtr.Zero)
 			{

@@ -352,9 +352,9 @@ namespace live2d.Euclid.SDKUnity.Native
         
         private void EnableRenderer(bool enable)
         {
-            // Only compares against Enabled, so disabling an UpdateOnly piece changes it to
-            // Discard while leaving its already disabled renderer untouched.
-            if ((status == MeshStatus.Enabled) == enable)
+            // An UpdateOnly piece is not Discard, so disabling it changes it to Discard; its
+            // renderers are already off.
+            if (enable ? status == MeshStatus.Enabled : status == MeshStatus.Discard)
                 return;
             status = enable ? MeshStatus.Enabled : MeshStatus.Discard;
             _meshRenderer.enabled = enable;

@@ -438,9 +438,11 @@ namespace live2d.Euclid.SDKUnity.Native
                     case TargetFBXBone.BoneUpdateMode.NotIntialized:
                         break;
                     case TargetFBXBone.BoneUpdateMode.Animation:
-                        // The entry's InitialRotation is taken from RootJoint's rotation at this
-                        // moment.
-                        var target = new TargetFBXBone(i, TargetFBXBone.BoneUpdateMode.Animation, this.configure.RootJoint, stringEuclidBone);
+                        // The bone follows the joint named by its target, or RootJoint when no joint
+                        // under it has that name. InitialRotation is that joint's rotation now.
+                        Transform targetJoint;
+                        if (!_fbxBonesUnderRootJoint.TryGetValue(stringFBXBone, out targetJoint)) targetJoint = this.configure.RootJoint;
+                        var target = new TargetFBXBone(i, TargetFBXBone.BoneUpdateMode.Animation, targetJoint, stringEuclidBone);
                         _targetFBXBoneList.Add(target);
                         break;
                     default:
@@ -462,10 +464,10 @@ namespace live2d.Euclid.SDKUnity.Native
                 switch (FBXbone.UpdateMode)
                 {
                     case TargetFBXBone.BoneUpdateMode.Animation:
-                        Transform targetTransform = this.configure.rootOffset;
+                        Transform targetTransform = FBXbone.TargetTransform;
                         if (targetTransform != null)
                         {
-                            // Sends rootOffset's current rotation relative to the rotation
+                            // Sends the target joint's current rotation relative to the rotation
                             // captured when the bone entry was created.
                             Quaternion diff = targetTransform.rotation * Quaternion.Inverse(FBXbone.InitialRotation);
                             NativeInterface.ecdSetAnimationBoneTransform(this.InternalModelId,
@@ -809,12 +811,15 @@ namespace live2d.Euclid.SDKUnity.Native
                 workerGoAhead.Set();
             }
 
-            NativeInterface.ecdRelease(InternalModelId);
-
             if (workerThread != null)
             {
                 workerThread.Join();
+                workerGoAhead.Dispose();
+                doneUpdate.Dispose();
             }
+
+            // Released only after the worker has ended, so no update or draw still runs on it.
+            NativeInterface.ecdRelease(InternalModelId);
 
             return;
         }

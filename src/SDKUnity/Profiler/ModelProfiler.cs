@@ -40,7 +40,7 @@ namespace live2d.Euclid.SDKUnity.Profiler
 			}
 		}
 
-		List<ModelStat> watchList;
+		List<ModelStat> watchList = new List<ModelStat>();
 		#region IEnumerable<ModelStat> Members
 
 		public IEnumerator<ModelStat> GetEnumerator()
@@ -71,8 +71,7 @@ namespace live2d.Euclid.SDKUnity.Profiler
 
 		public virtual void Start()
 		{
-			// The list exists only after Start. Add, Count and Collect need it.
-			watchList = new List<ModelStat>();
+			// The list is made with the component, so backends added before Start stay watched.
 		}
 
 		public void Add(EuclidModelBackend backend)

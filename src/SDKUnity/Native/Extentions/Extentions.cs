@@ -43,6 +43,12 @@ namespace live2d.Euclid.SDKUnity.Native.Extentions
                         _setBlendMode(mat, BlendMode.One, BlendMode.OneMinusSrcAlpha, BlendMode.SrcAlpha, BlendMode.OneMinusSrcAlpha);
                         break;
                     }
+                case MaterialManager.BlendMode.Screen:
+                    {
+                        // One and OneMinusSrcColor give src + dst - src * dst on premultiplied colors.
+                        _setBlendMode(mat, BlendMode.One, BlendMode.OneMinusSrcColor, BlendMode.SrcAlpha, BlendMode.OneMinusSrcAlpha);
+                        break;
+                    }
 
                 case MaterialManager.BlendMode.Multiply:
                     {
