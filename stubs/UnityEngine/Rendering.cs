@@ -76,7 +76,7 @@ namespace UnityEngine
 
 		public void SetPropertyBlock(MaterialPropertyBlock properties)
 		{
-			block = new MaterialPropertyBlock(properties);
+			block.CopyFrom(properties);
 		}
 
 		public void GetPropertyBlock(MaterialPropertyBlock dest)
@@ -88,13 +88,6 @@ namespace UnityEngine
 	public sealed class MaterialPropertyBlock
 	{
 		Dictionary<int, object> values = new Dictionary<int, object>();
-
-		public MaterialPropertyBlock() { }
-
-		internal MaterialPropertyBlock(MaterialPropertyBlock source)
-		{
-			CopyFrom(source);
-		}
 
 		internal void CopyFrom(MaterialPropertyBlock source)
 		{
